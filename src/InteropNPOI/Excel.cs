@@ -924,10 +924,10 @@ namespace InteropNPOI
             }
 
             // Copiar las regiones combinadas
-            CopyMergedRegions(sheet, startRow - 1, totalRows);
+            CopyMergedRegions(sheet, startRow - 1, totalRows - 1);
 
             // Mover las imágenes, si existen
-            ShiftPictures(sheet, startRow, totalRows);
+            ShiftPictures(sheet, startRow, totalRows - 1);
         }
 
 

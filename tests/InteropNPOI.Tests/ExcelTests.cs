@@ -262,6 +262,40 @@ namespace InteropNPOI.Tests
         }
 
         [Fact]
+        public void CopyAndInsertRowsByNamedRangeNameCopiesMergedCellsAndMovesPictures()
+        {
+            // Detalle = Factura!A6 with B6:C6 merged, Total on row 7 with B7:C7 merged, a picture on row 8.
+            string path = NewBook(".xlsx", workbook =>
+            {
+                ISheet sheet = workbook.CreateSheet("Factura");
+                IRow detalle = sheet.CreateRow(5);
+                detalle.CreateCell(0).SetCellValue("Detalle");
+                detalle.CreateCell(1).SetCellValue(4);
+                sheet.CreateRow(6).CreateCell(0).SetCellValue("Total");
+                sheet.AddMergedRegion(CellRangeAddress.ValueOf("B6:C6"));
+                sheet.AddMergedRegion(CellRangeAddress.ValueOf("B7:C7"));
+                int picture = workbook.AddPicture(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, PictureType.PNG);
+                sheet.CreateDrawingPatriarch().CreatePicture(new XSSFClientAnchor(0, 0, 0, 0, 1, 7, 2, 8), picture);
+                AddName(workbook, "Detalle", "Factura!$A$6");
+            });
+            IExcel excel = Open(path);
+
+            excel.CopyAndInsertRowsByNamedRangeName("Detalle", 3);
+            excel.Save();
+            excel.Close();
+
+            excel = Open(path);
+            Assert.Equal(new object[] { "Detalle", "Detalle", "Detalle", "Total" },
+                Enumerable.Range(5, 4).Select(row => excel.GetValue(row, 0)).ToArray());
+            Assert.Equal(4.0, excel.GetValue(7, 1));
+            XSSFSheet sheet = (XSSFSheet)excel.GetWorksheetByNamedRangeName("Detalle");
+            Assert.Equal(new[] { "B6:C6", "B7:C7", "B8:C8", "B9:C9" },
+                sheet.MergedRegions.Select(region => region.FormatAsString()).OrderBy(region => region));
+            XSSFPicture moved = (XSSFPicture)sheet.GetDrawingPatriarch().GetShapes().Single();
+            Assert.Equal(9, ((XSSFClientAnchor)moved.GetAnchor()).Row1);
+        }
+
+        [Fact]
         public void CopyAndInsertRowCopiesTheSourceRow()
         {
             string path = NewBook(".xlsx", workbook =>
