@@ -61,6 +61,24 @@ namespace InteropNPOI.Tests
             });
         }
 
+        // Detalle = Factura!A6 with B6:C6 merged, Total on row 7 with B7:C7 merged, a picture on row 8.
+        private static string Factura()
+        {
+            return NewBook(".xlsx", workbook =>
+            {
+                ISheet sheet = workbook.CreateSheet("Factura");
+                IRow detalle = sheet.CreateRow(5);
+                detalle.CreateCell(0).SetCellValue("Detalle");
+                detalle.CreateCell(1).SetCellValue(4);
+                sheet.CreateRow(6).CreateCell(0).SetCellValue("Total");
+                sheet.AddMergedRegion(CellRangeAddress.ValueOf("B6:C6"));
+                sheet.AddMergedRegion(CellRangeAddress.ValueOf("B7:C7"));
+                int picture = workbook.AddPicture(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, PictureType.PNG);
+                sheet.CreateDrawingPatriarch().CreatePicture(new XSSFClientAnchor(0, 0, 0, 0, 1, 7, 2, 8), picture);
+                AddName(workbook, "Detalle", "Factura!$A$6");
+            });
+        }
+
         private static IExcel Open(string path)
         {
             IExcel excel = new Excel();
@@ -264,20 +282,7 @@ namespace InteropNPOI.Tests
         [Fact]
         public void CopyAndInsertRowsByNamedRangeNameCopiesMergedCellsAndMovesPictures()
         {
-            // Detalle = Factura!A6 with B6:C6 merged, Total on row 7 with B7:C7 merged, a picture on row 8.
-            string path = NewBook(".xlsx", workbook =>
-            {
-                ISheet sheet = workbook.CreateSheet("Factura");
-                IRow detalle = sheet.CreateRow(5);
-                detalle.CreateCell(0).SetCellValue("Detalle");
-                detalle.CreateCell(1).SetCellValue(4);
-                sheet.CreateRow(6).CreateCell(0).SetCellValue("Total");
-                sheet.AddMergedRegion(CellRangeAddress.ValueOf("B6:C6"));
-                sheet.AddMergedRegion(CellRangeAddress.ValueOf("B7:C7"));
-                int picture = workbook.AddPicture(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, PictureType.PNG);
-                sheet.CreateDrawingPatriarch().CreatePicture(new XSSFClientAnchor(0, 0, 0, 0, 1, 7, 2, 8), picture);
-                AddName(workbook, "Detalle", "Factura!$A$6");
-            });
+            string path = Factura();
             IExcel excel = Open(path);
 
             excel.CopyAndInsertRowsByNamedRangeName("Detalle", 3);
@@ -298,24 +303,15 @@ namespace InteropNPOI.Tests
         [Fact]
         public void CopyAndInsertRowCopiesTheSourceRow()
         {
-            string path = NewBook(".xlsx", workbook =>
-            {
-                ISheet sheet = workbook.CreateSheet("Hoja1");
-                IRow source = sheet.CreateRow(0);
-                source.CreateCell(0).SetCellValue("fuente");
-                source.CreateCell(1).SetCellValue(1);
-                sheet.AddMergedRegion(CellRangeAddress.ValueOf("B1:C1"));
-                sheet.CreateRow(1).CreateCell(0).SetCellValue("siguiente");
-                AddName(workbook, "Fuente", "Hoja1!$A$1");
-            });
-            IExcel excel = Open(path);
+            IExcel excel = Open(Factura());
 
-            excel.CopyAndInsertRow(0, 0, 1);
+            excel.CopyAndInsertRow(0, 5, 6);
 
-            Assert.Equal(new object[] { "fuente", "fuente", "siguiente" },
-                Enumerable.Range(0, 3).Select(row => excel.GetValue(row, 0)).ToArray());
-            Assert.Equal(1.0, excel.GetValue(1, 1));
-            Assert.Contains("B2:C2", excel.GetWorksheetByNamedRangeName("Fuente").MergedRegions.Select(region => region.FormatAsString()));
+            Assert.Equal(new object[] { "Detalle", "Detalle", "Total" },
+                Enumerable.Range(5, 3).Select(row => excel.GetValue(row, 0)).ToArray());
+            Assert.Equal(4.0, excel.GetValue(6, 1));
+            Assert.Equal(new[] { "B6:C6", "B7:C7", "B8:C8" },
+                excel.GetWorksheetByNamedRangeName("Detalle").MergedRegions.Select(region => region.FormatAsString()).OrderBy(region => region));
             Assert.Throws<ArgumentException>(() => excel.CopyAndInsertRow(0, 40, 1));
         }
 
