@@ -190,7 +190,7 @@ namespace InteropNPOI
             if (exclamationIndex == -1)
                 throw new InvalidOperationException($"Formato de referencia inválido para el rango nombrado '{rangeName}': {range}");
 
-            string sheetName = range.Substring(0, exclamationIndex);
+            string sheetName = range.Substring(0, exclamationIndex).Trim('\'').Replace("''", "'");
             string cellRef = range.Substring(exclamationIndex + 1);
 
             ISheet sheet = _workbook.GetSheet(sheetName);
@@ -325,7 +325,7 @@ namespace InteropNPOI
             if (exclamationIndex == -1)
                 throw new FormatException($"La referencia del rango '{rangeName}' no tiene el formato esperado.");
 
-            string sheetName = range.Substring(0, exclamationIndex);
+            string sheetName = range.Substring(0, exclamationIndex).Trim('\'').Replace("''", "'");
 
             ISheet sheet = _workbook.GetSheet(sheetName);
             if (sheet == null)
@@ -347,7 +347,7 @@ namespace InteropNPOI
 
             string formula = range.RefersToFormula;
 
-            string sheetName = formula.Substring(0, formula.IndexOf('!'));
+            string sheetName = formula.Substring(0, formula.IndexOf('!')).Trim('\'').Replace("''", "'");
 
             ISheet sheet = _workbook.GetSheet(sheetName);
             if (sheet == null)
@@ -427,7 +427,7 @@ namespace InteropNPOI
             if (exclamationIndex == -1)
                 throw new InvalidOperationException($"Formato de referencia inválido para el rango nombrado '{rangeName}': {range}");
 
-            string sheetName = range.Substring(0, exclamationIndex);
+            string sheetName = range.Substring(0, exclamationIndex).Trim('\'').Replace("''", "'");
             string cellRef = range.Substring(exclamationIndex + 1);
 
             ISheet sheet = _workbook.GetSheet(sheetName);
@@ -453,6 +453,10 @@ namespace InteropNPOI
             {
                 cell.SetCellValue(intValue);
             }
+            else if (value is short || value is long || value is float || value is decimal)
+            {
+                cell.SetCellValue(Convert.ToDouble(value));
+            }
             else if (value is DateTime dateValue)
             {
                 cell.SetCellValue(dateValue);
@@ -475,7 +479,7 @@ namespace InteropNPOI
             }
             else
             {
-                cell.SetCellValue(value.ToString());
+                cell.SetCellValue(value?.ToString());
             }
 
             if (!(value is DateTime) && currentStyle != null)
@@ -511,6 +515,10 @@ namespace InteropNPOI
             {
                 cell.SetCellValue(intValue);
             }
+            else if (value is short || value is long || value is float || value is decimal)
+            {
+                cell.SetCellValue(Convert.ToDouble(value));
+            }
             else if (value is DateTime dateValue)
             {
                 cell.SetCellValue(dateValue);
@@ -539,7 +547,7 @@ namespace InteropNPOI
             }
             else
             {
-                cell.SetCellValue(value.ToString());
+                cell.SetCellValue(value?.ToString());
             }
 
             if (!(value is DateTime) && currentStyle != null)
@@ -562,7 +570,7 @@ namespace InteropNPOI
             // Obtén la hoja y la celda correspondientes al rango
             string[] commaSeparateString = namedrange.RefersToFormula.Split(new char[] { '!' });  //Acuerdate este tag "!"
 
-            string sheetName = commaSeparateString[0];       // Nombre de la hoja de cálculo
+            string sheetName = commaSeparateString[0].Trim('\'').Replace("''", "'");       // Nombre de la hoja de cálculo
             string cellRange = commaSeparateString[1];       // Rango de celdas en formato "A1:A1"
 
             
@@ -595,6 +603,7 @@ namespace InteropNPOI
             italicStyle.CloneStyleFrom(currentStyle); // clona estilo actual
 
             italicStyle.SetFont(_workbook.CreateFont()); //crear un font.
+            italicStyle.GetFont(_workbook).CloneStyleFrom(currentStyle.GetFont(_workbook));
 
             italicStyle.GetFont(_workbook).IsItalic = true; //obtener y establecer fuente cursiva
 
@@ -616,7 +625,7 @@ namespace InteropNPOI
             // Obtén la hoja y la celda correspondientes al rango
             string[] commaSeparateString = namedrange.RefersToFormula.Split(new char[] { '!' });  //Acuerdate este tag "!"
 
-            string sheetName = commaSeparateString[0];       // Nombre de la hoja de cálculo
+            string sheetName = commaSeparateString[0].Trim('\'').Replace("''", "'");       // Nombre de la hoja de cálculo
             string cellRange = commaSeparateString[1];       // Rango de celdas en formato "A1:A1"
 
 
@@ -748,6 +757,7 @@ namespace InteropNPOI
 
             // Crea un nuevo estilo de fuente con el tamaño deseado
             IFont newFont = _workbook.CreateFont();
+            newFont.CloneStyleFrom(currentStyle.GetFont(_workbook));
             newFont.FontHeightInPoints = fontSize;
 
             // Crea un nuevo estilo de celda con el estilo de fuente
@@ -791,6 +801,7 @@ namespace InteropNPOI
             italicStyle.CloneStyleFrom(currentStyle); // clona estilo actual
 
             italicStyle.SetFont(_workbook.CreateFont()); //crear un font.
+            italicStyle.GetFont(_workbook).CloneStyleFrom(currentStyle.GetFont(_workbook));
 
             italicStyle.GetFont(_workbook).IsItalic = true; //obtener y establecer fuente cursiva
 
@@ -1063,7 +1074,8 @@ namespace InteropNPOI
             sheet.ShiftRows(destinationRowIndex, sheet.LastRowNum, 1, true, false);
 
             // Obtener la fila de origen
-            IRow sourceRow = sheet.GetRow(sourceRowIndex);
+            int shiftedSourceRowIndex = sourceRowIndex < destinationRowIndex ? sourceRowIndex : sourceRowIndex + 1;
+            IRow sourceRow = sheet.GetRow(shiftedSourceRowIndex);
             if (sourceRow == null)
                 throw new ArgumentException($"No se encontró la fila de origen en el índice '{sourceRowIndex}'.");
 
@@ -1119,7 +1131,7 @@ namespace InteropNPOI
                 CellRangeAddress mergedRegion = sheet.GetMergedRegion(i);
 
                 // Si la fila de origen está combinada, combina la nueva fila
-                if (mergedRegion.FirstRow == sourceRowIndex)
+                if (mergedRegion.FirstRow == shiftedSourceRowIndex)
                 {
                     CellRangeAddress newMergedRegion = new CellRangeAddress(
                         destinationRowIndex,

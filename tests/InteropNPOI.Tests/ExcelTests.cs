@@ -184,6 +184,19 @@ namespace InteropNPOI.Tests
             Assert.Equal("Factura", excel.GetWorksheetByNamedRangeName("Cliente").SheetName);
             Assert.Equal(4, excel.GetRowByNamedRangeName("Cliente"));
             Assert.Equal(3, excel.GetColumnByNamedRangeName("Cliente"));
+
+            IExcel quoted = Open(NewBook(".xlsx", workbook =>
+            {
+                workbook.CreateSheet("Datos");
+                workbook.CreateSheet("Mi hoja").CreateRow(0).CreateCell(0).SetCellValue("nota");
+                AddName(workbook, "Nota", "'Mi hoja'!$A$1");
+            }));
+            Assert.Equal(1, quoted.GetWorksheetIndexByNamedRangeName("Nota"));
+            Assert.Equal("Mi hoja", quoted.GetWorksheetByNamedRangeName("Nota").SheetName);
+            Assert.Equal("nota", quoted.GetValueRangeName("Nota"));
+            quoted.SetValueByNamedRangeName("Nota", "otra");
+            quoted.SetFontItalicByNamedRangeName("Nota");
+            Assert.Equal("otra", quoted.GetValueRangeName("Nota"));
         }
 
         [Fact]
@@ -199,6 +212,13 @@ namespace InteropNPOI.Tests
             }
             excel.SetValueByNamedRangeName("Cliente", 7);
             Assert.Equal(7.0, excel.GetValueRangeName("Cliente"));
+            foreach (object number in new object[] { (short)7, 7L, 2.5f, 2.5m })
+            {
+                excel.SetValueByNamedRangeName("Cliente", number);
+                Assert.Equal(Convert.ToDouble(number), excel.GetValueRangeName("Cliente"));
+            }
+            excel.SetValueByNamedRangeName("Cliente", null);
+            Assert.Null(excel.GetValueRangeName("Cliente"));
 
             excel.SetValueByNamedRangeName("Cliente", Fecha);
             Assert.Equal(Fecha, excel.GetValueRangeName("Cliente"));
@@ -216,14 +236,14 @@ namespace InteropNPOI.Tests
         {
             IExcel excel = Open(Book());
             DateTimeFormatInfo format = CultureInfo.CurrentCulture.DateTimeFormat;
-            object[] values = { false, 1.25, 3, "hola", Fecha, Fecha.AddHours(9.5) };
+            object[] values = { false, 1.25, 3, "hola", Fecha, Fecha.AddHours(9.5), (short)4, null };
 
             for (int column = 0; column < values.Length; column++)
             {
                 excel.SetValue(0, 5, column, values[column]);
             }
 
-            Assert.Equal(new object[] { false, 1.25, 3.0, "hola", Fecha, Fecha.AddHours(9.5) },
+            Assert.Equal(new object[] { false, 1.25, 3.0, "hola", Fecha, Fecha.AddHours(9.5), 4.0, null },
                 Enumerable.Range(0, values.Length).Select(column => excel.GetValue(5, column)).ToArray());
             IRow row = excel.GetWorksheetByNamedRangeName("Texto").GetRow(5);
             Assert.Equal(format.ShortDatePattern, row.GetCell(4).CellStyle.GetDataFormatString());
@@ -234,6 +254,11 @@ namespace InteropNPOI.Tests
         public void SetsFontStyles()
         {
             IExcel excel = Open(Book());
+            int[] bold = { 0, 4, 6 };
+            foreach (int column in bold)
+            {
+                excel.SetFontBold(0, 0, column);
+            }
 
             excel.SetFontItalicByNamedRangeName("Texto");
             excel.SetFontBold(0, 0, 1);
@@ -250,6 +275,7 @@ namespace InteropNPOI.Tests
             Assert.Equal(16, Font(excel, 4).FontHeightInPoints);
             Assert.Equal(10, Font(excel, 5).Color);
             Assert.True(Font(excel, 6).IsItalic);
+            Assert.All(bold, column => Assert.True(Font(excel, column).IsBold));
         }
 
         [Fact]
@@ -313,6 +339,11 @@ namespace InteropNPOI.Tests
             Assert.Equal(new[] { "B6:C6", "B7:C7", "B8:C8" },
                 excel.GetWorksheetByNamedRangeName("Detalle").MergedRegions.Select(region => region.FormatAsString()).OrderBy(region => region));
             Assert.Throws<ArgumentException>(() => excel.CopyAndInsertRow(0, 40, 1));
+
+            IExcel above = Open(Factura());
+            above.CopyAndInsertRow(0, 6, 5);
+            Assert.Equal(new object[] { "Total", "Detalle", "Total" },
+                Enumerable.Range(5, 3).Select(row => above.GetValue(row, 0)).ToArray());
         }
 
         [Fact]
