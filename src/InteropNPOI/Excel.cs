@@ -568,10 +568,10 @@ namespace InteropNPOI
                 throw new ArgumentException($"El rango con nombre '{rangeName}' no existe en el archivo Excel.");
 
             // Obtén la hoja y la celda correspondientes al rango
-            string[] commaSeparateString = namedrange.RefersToFormula.Split(new char[] { '!' });  //Acuerdate este tag "!"
+            string[] referenceParts = namedrange.RefersToFormula.Split(new char[] { '!' });  //Acuerdate este tag "!"
 
-            string sheetName = commaSeparateString[0].Trim('\'').Replace("''", "'");       // Nombre de la hoja de cálculo
-            string cellRange = commaSeparateString[1];       // Rango de celdas en formato "A1:A1"
+            string sheetName = referenceParts[0].Trim('\'').Replace("''", "'");       // Nombre de la hoja de cálculo
+            string cellRange = referenceParts[1];       // Rango de celdas en formato "A1:A1"
 
             
             ISheet sheet = _workbook.GetSheet(sheetName);
@@ -623,10 +623,10 @@ namespace InteropNPOI
                 throw new ArgumentException($"El rango con nombre '{rangeName}' no existe en el archivo Excel.");
 
             // Obtén la hoja y la celda correspondientes al rango
-            string[] commaSeparateString = namedrange.RefersToFormula.Split(new char[] { '!' });  //Acuerdate este tag "!"
+            string[] referenceParts = namedrange.RefersToFormula.Split(new char[] { '!' });  //Acuerdate este tag "!"
 
-            string sheetName = commaSeparateString[0].Trim('\'').Replace("''", "'");       // Nombre de la hoja de cálculo
-            string cellRange = commaSeparateString[1];       // Rango de celdas en formato "A1:A1"
+            string sheetName = referenceParts[0].Trim('\'').Replace("''", "'");       // Nombre de la hoja de cálculo
+            string cellRange = referenceParts[1];       // Rango de celdas en formato "A1:A1"
 
 
             ISheet sheet = _workbook.GetSheet(sheetName);
