@@ -1009,7 +1009,7 @@ namespace InteropNPOI
         }
 
 
-        private void CopyMergedRegions(ISheet sheet, int startRowIndex, int totalRows)
+        private void CopyMergedRegions(ISheet sheet, int startRowIndex, int insertedRows)
         {
             // Obtener todas las regiones combinadas actuales
             for (int i = 0; i < sheet.NumMergedRegions; i++)
@@ -1020,7 +1020,7 @@ namespace InteropNPOI
                 if (mergedRegion.FirstRow == startRowIndex)
                 {
                     // Replicar la combinación en todas las filas copiadas
-                    for (int j = 0; j < totalRows; j++)
+                    for (int j = 0; j < insertedRows; j++)
                     {
                         CellRangeAddress newMergedRegion = new CellRangeAddress(
                             mergedRegion.FirstRow + j + 1,
@@ -1036,7 +1036,7 @@ namespace InteropNPOI
         }
 
 
-        private void ShiftPictures(ISheet sheet, int startRowIndex, int totalRows)
+        private void ShiftPictures(ISheet sheet, int startRowIndex, int insertedRows)
         {
             if (sheet is XSSFSheet xssfSheet)
             {
@@ -1051,8 +1051,8 @@ namespace InteropNPOI
 
                             if (anchor.Row1 >= startRowIndex)
                             {
-                                anchor.Row1 += totalRows;
-                                anchor.Row2 += totalRows;
+                                anchor.Row1 += insertedRows;
+                                anchor.Row2 += insertedRows;
                             }
                         }
                     }
