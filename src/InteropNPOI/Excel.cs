@@ -150,9 +150,7 @@ namespace InteropNPOI
             if (_workbook == null)
                 throw new InvalidOperationException("The Excel file is not open. Open the file before performing operations on it.");
 
-            int numberOfNames = _workbook.NumberOfNames;
-
-            return numberOfNames;
+            return _workbook.NumberOfNames;
         }
 
 
